@@ -214,7 +214,7 @@ namespace SensorHub.Dig
                 else
                 {
                     System.Threading.Thread.Sleep(5000);
-                    byte[] frame = SensorHub.Config.ConfigBuild.buildConfigFrame(devcode, configStr);
+                    byte[] frame = SensorHub.LampNBServer.ConfigBuild.buildConfigFrame(devcode, configStr);
                     frame[10] = 3; frame[13] = 3; frame[14] = 0x92;
                     var scConfig = new SystemTimeConfig(null);
                     byte[] scConfigbyte = scConfig.getConfig();

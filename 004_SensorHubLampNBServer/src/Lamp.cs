@@ -104,7 +104,7 @@ namespace SensorHub.LampNBServer
                                 }
                                 break;
                             case 15://路灯基波电压
-                                VoltageTagHandler voltage = new VoltageTagHandler();
+                                LampNB.VoltageTagHandler voltage = new LampNB.VoltageTagHandler();
                                 voltage.resolve(tag, session);
                                 for (int i = 0; i < voltage.DataList.Count; i++)
                                 {
@@ -271,13 +271,15 @@ namespace SensorHub.LampNBServer
                 }
 
                 // The reply is two bytes: the response operation type, then 0x91 for items whose
-                // code starts with "72" and 0x90 for all others.
+                // code starts with "72", whose messages go under "LamphouseNB", and 0x90 for all
+                // others.
                 byte[] netRequestPause = new byte[2];
                 netRequestPause[0] = Common.getRespOperType(operType, true);
                 // Substring throws when the item is shorter than two characters.
                 if (item.Substring(0, 2) == "72")
                 {
                     netRequestPause[1] = 0x91;
+                    topicName = "LamphouseNB";
                 }
                 else
                 {
@@ -285,14 +287,7 @@ namespace SensorHub.LampNBServer
                 }
                 if (VERSION != "" || SIZE != 0 || OFFSET != 0)
                 {
-                    // Version data is always published under "LampNB", because the topic is only
-                    // switched after this call.
                     Common.kafkaProduceVersinData(session, topicName, item, VERSION);
-
-                    if (item.Substring(0, 2) == "72")
-                    {
-                        topicName = "LamphouseNB";
-                    }
                     Common.remoteUpgrade(session, operType, topicName, item, netRequestPause, VERSION, SIZE, OFFSET, HubAddr);
                 }       
                 else

@@ -184,8 +184,9 @@ namespace SensorHub.Servers
             byte[] completeRequestData = new byte[m_BeginSearchState.Mark.Length + m_LengthSize + m_BodyLength]; //整个的包尺寸
 
             int copySource = beginMarkPosition == 0 ? offset : beginMarkPosition;
-            // BufferSegments.Count bytes came in earlier calls; this input supplies the rest.
-            int copyCount = completeRequestData.Length - BufferSegments.Count;
+            // BufferSegments.Count bytes came in earlier calls and matched mark bytes ended the
+            // previous input; this input supplies the rest.
+            int copyCount = completeRequestData.Length - BufferSegments.Count - matched;
             // Bad bounds end in the error state instead of a copy.
             if (copyCount < 0 || copySource < 0 || copySource + copyCount > offset + length)
             {
@@ -201,10 +202,10 @@ namespace SensorHub.Servers
             {
                 System.Array.Copy(m_BeginSearchState.Mark, 0, completeRequestData, BufferSegments.Count, matched); //复制开头标志
             }
-            System.Array.Copy(readBuffer, beginMarkPosition == 0 ? offset : beginMarkPosition, completeRequestData, BufferSegments.Count, completeRequestData.Length - BufferSegments.Count);
+            System.Array.Copy(readBuffer, copySource, completeRequestData, BufferSegments.Count + matched, copyCount);
 
             // Bytes beyond this frame go back to the caller for the next frame.
-            rest = length - (completeRequestData.Length - BufferSegments.Count);
+            rest = offset + length - (copySource + copyCount);
 
             // Reset clears the buffered segments, so it must follow the copy.
             Reset(); //清除状态复位

@@ -8,6 +8,10 @@ namespace SensorHub.Servers.Commands.RALDEZACommands
     public class OffsetTag : Tag
     {
         public static string OFFSET_TAG_OID = "20000102";
+        /// <summary>
+        /// Tag of an update data frame: the requested piece of the file.
+        /// </summary>
+        public static string FILE_DATA_TAG_OID = "20000103";
 
         private uint offset;
 

@@ -8,6 +8,10 @@ namespace SensorHub.Servers.Commands.RALDEZACommands
     public class SizeTag : Tag
     {
         public static string SIZE_TAG_OID = "20000100";
+        /// <summary>
+        /// Tag beside the size in an update frame: the CRC of the whole file, two bytes.
+        /// </summary>
+        public static string FILE_CRC_TAG_OID = "20000101";
 
         private uint size;
 
