@@ -217,8 +217,8 @@ namespace SensorHub.Dig
                     byte[] frame = SensorHub.LampNBServer.ConfigBuild.buildConfigFrame(devcode, configStr);
                     frame[10] = 3; frame[13] = 3; frame[14] = 0x92;
                     var scConfig = new SystemTimeConfig(null);
-                    byte[] scConfigbyte = scConfig.getConfig();
-                    scConfigbyte.CopyTo(frame, 16);
+                    frame = scConfig.getConfig(frame.Take(16).ToArray()).Concat(frame.Skip(16)).ToArray();//系统时间插在头之后
+                    frame[2] = (byte)((frame.Length - 4) >> 8); frame[3] = (byte)(frame.Length - 4);
                     session.Logger.Info("主动下发配置信息：" + BitConverter.ToString(frame).Replace("-", ""));
                     session.Send(Common.CRC(frame), 0, frame.Length + 2);
                 }
