@@ -87,21 +87,6 @@ namespace SuperSocket.SocketBase
             return sessionID != null && m_Sessions.TryGetValue(sessionID, out session) ? session : null;
         }
 
-        // Sets the server up without a bootstrap; its name is then its class name.
-        public void Setup(string ip, int port)
-        {
-            ((IServerControl)this).Setup(new ServerConfig { Name = GetType().Name, Ip = ip, Port = port }, null);
-        }
-
-        // Starts listening, then calls OnStarted.
-        public bool Start()
-        {
-            if (!((IServerControl)this).Listen())
-                return false;
-            ((IServerControl)this).NotifyStarted();
-            return true;
-        }
-
         // Stops listening and closes every session (OnSessionClosed with ServerShutdown).
         public void Stop()
         {
