@@ -298,14 +298,7 @@ namespace SensorHub.Servers
         {
             foreach (string message in buildMessages(devName, devCode, cell, pci, rsrp, snr, alarms, datas, startup, null))
             {
-                if (SendMessage(message))
-                {
-                    session.Logger.Info("往第三方发送数据：" + message);
-                }
-                else
-                {
-                    session.Logger.Info("未连接上第三方服务器");
-                }
+                sendToThirdParty(session, message);
             }
         }
 
@@ -322,15 +315,7 @@ namespace SensorHub.Servers
 
         public static void sendSetResponse(RaldezaSession session, string devCode, string devName)
         {
-            string message = buildSetResponse(session, devName, devCode);
-            if (SendMessage(message))
-            {
-                session.Logger.Info("往第三方发送数据：" + message);
-            }
-            else
-            {
-                session.Logger.Info("未连接上第三方服务器");
-            }
+            sendToThirdParty(session, buildSetResponse(session, devName, devCode));
         }
 
         public static void kafkaSetResponseProduce(RaldezaSession session, string devCode, string topicName)
@@ -374,6 +359,18 @@ namespace SensorHub.Servers
             body.concentratorCode = session.HubAddr;
             body.logTime = now(out ts);
             return JsonConvert.SerializeObject(new Json("SetResponse", devName, devCode, body, ts));
+        }
+
+        private static void sendToThirdParty(RaldezaSession session, string message)
+        {
+            if (SendMessage(message))
+            {
+                session.Logger.Info("往第三方发送数据：" + message);
+            }
+            else
+            {
+                session.Logger.Info("未连接上第三方服务器");
+            }
         }
 
         private static void produce(RaldezaSession session, string topic, string message)
