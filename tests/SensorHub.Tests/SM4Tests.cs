@@ -41,6 +41,13 @@ namespace SensorHub.Tests
             Assert.Equal(plain, Crypt(0, VectorHex, cipher));
             Assert.Equal(cipher[..16], Crypt(1, VectorHex, plain, isPadding: false));
         }
+
+        // Two-key 3DES in ECB without padding: the hex key followed by its first 8 bytes.
+        [Fact]
+        public void Encrypt3DesGivesTheKnownTwoKeyAnswer()
+        {
+            Assert.Equal("31A7364CAC91CA39", DesTools.Encrypt3Des("0011223344556677", VectorHex));
+        }
     }
 
     // SM4Utils against the MariaDB that .ci/mariadb.sh starts: a device's own valid key, else the

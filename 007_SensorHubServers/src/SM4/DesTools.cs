@@ -25,17 +25,9 @@ namespace SensorHub.Servers.SM4
             byte[] keyIV = new byte[] { 0x81, 0xe2, 0xa4, 0x9c, 0xe8, 0xdb, 0x8f, 0xc9 };
             DES.KeySize = 128;
 
-            Type t = Type.GetType("System.Security.Cryptography.CryptoAPITransformMode");
-            object encrypt = t.GetField("Encrypt",
-            System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Instance |
-            System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.DeclaredOnly)
-            .GetValue(t);
-            MethodInfo m = DES.GetType().GetMethod("_NewEncryptor",
-            System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
-            ICryptoTransform DESEncrypt =  (ICryptoTransform) m.Invoke(DES, new object[] { byteTDESKey, CipherMode.ECB, null, 0, encrypt });
-
             DES.IV = keyIV;
             DES.Mode = CipherMode.ECB;
+            ICryptoTransform DESEncrypt = DES.CreateEncryptor(byteTDESKey, keyIV);
             byte[] Result = DESEncrypt.TransformFinalBlock(byteBuffer, 0, byteBuffer.Length);
             return byteToHexStr(Result).ToUpper();
         }
