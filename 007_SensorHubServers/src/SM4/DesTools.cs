@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Text;
 using System.Security.Cryptography;
-using System.Reflection;
 
 
 namespace SensorHub.Servers.SM4
