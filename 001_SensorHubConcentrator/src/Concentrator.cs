@@ -152,7 +152,7 @@ namespace SensorHub.Concentrator
                     }
                 }
                 int index = filename.LastIndexOf('_');
-                string updateVersion = filename.Substring(index + 2);
+                string updateVersion = filename == "" ? "" : filename.Substring(index + 2);
                 if (version.CompareTo(updateVersion) < 0)
                 {
                     BinaryReader reader = null;
@@ -231,6 +231,7 @@ namespace SensorHub.Concentrator
                     catch (IOException e)
                     {
                         session.Logger.Error(e.Message + "\n Cannot read from file.");
+                        Common.sender433Config(session, hubAddr, response, 0);
                     }
                     if (null != reader)
                     {

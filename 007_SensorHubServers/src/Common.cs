@@ -188,21 +188,28 @@ namespace SensorHub.Servers
         {
             string updateInstallPath = GetWindowsServiceInstallPath(ConfigurationManager.AppSettings["ServiceName"]) + "\\Update\\" + topicName;
             string filename = Directory.GetFiles(updateInstallPath).Max();
-            if (!string.IsNullOrEmpty(version))
+            try
             {
-                string updateVersion = filename.Substring(filename.LastIndexOf('_') + 2);
-                if (version.CompareTo(updateVersion) < 0)
+                if (!string.IsNullOrEmpty(version))
                 {
-                    byte[] content = File.ReadAllBytes(filename);
-                    sendNB(session, deviceId, buildReplyFrame(devCode, btPdu, 0x03, buildTag(SizeTag.SIZE_TAG_OID, bigEndian((uint)content.Length)), buildTag(SizeTag.FILE_CRC_TAG_OID, getCRC(content))));
+                    string updateVersion = filename == null ? "" : filename.Substring(filename.LastIndexOf('_') + 2);
+                    if (version.CompareTo(updateVersion) < 0)
+                    {
+                        byte[] content = File.ReadAllBytes(filename);
+                        sendNB(session, deviceId, buildReplyFrame(devCode, btPdu, 0x03, buildTag(SizeTag.SIZE_TAG_OID, bigEndian((uint)content.Length)), buildTag(SizeTag.FILE_CRC_TAG_OID, getCRC(content))));
+                        return;
+                    }
+                }
+                else if (operType == "GetRequest" && size > 0)
+                {
+                    byte[] piece = File.ReadAllBytes(filename).Skip((int)offset).Take((int)size).ToArray();
+                    sendNB(session, deviceId, buildReplyFrame(devCode, btPdu, 0x03, buildTag(OffsetTag.FILE_DATA_TAG_OID, piece)));
                     return;
                 }
             }
-            else if (operType == "GetRequest" && size > 0)
+            catch (IOException e)
             {
-                byte[] piece = File.ReadAllBytes(filename).Skip((int)offset).Take((int)size).ToArray();
-                sendNB(session, deviceId, buildReplyFrame(devCode, btPdu, 0x03, buildTag(OffsetTag.FILE_DATA_TAG_OID, piece)));
-                return;
+                session.Logger.Error(e.Message + "\n Cannot read from file.");
             }
             senderNBConfig(session, devCode, btPdu, deviceId);
         }

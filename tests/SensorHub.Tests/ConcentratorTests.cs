@@ -20,13 +20,14 @@ namespace SensorHub.Tests
         private static readonly byte[] Firmware = Enumerable.Range(0, 20).Select(i => (byte)i).ToArray();
 
         private readonly ServerFixture fixture;
+        private readonly string folder;
 
         public ConcentratorTests(ServerFixture fixture)
         {
             this.fixture = fixture;
             // The folder as the program builds it: install folder + \Update\Concentrator (on Linux
             // the backslashes are part of the folder's name).
-            string folder = AppContext.BaseDirectory.TrimEnd('/', '\\') + "\\Update\\Concentrator";
+            folder = AppContext.BaseDirectory.TrimEnd('/', '\\') + "\\Update\\Concentrator";
             Directory.CreateDirectory(folder);
             File.WriteAllBytes(Path.Combine(folder, "CON_V1.0"), new byte[] { 0xEE });
             File.WriteAllBytes(Path.Combine(folder, "CON_V1.1"), Firmware);
@@ -69,6 +70,26 @@ namespace SensorHub.Tests
 
                 byte[] plain = Send(client, Device.Frame(hub, 1, TrapRequest, ConcentratorType, 2, Version("CON_V1.1")));
                 Assert.Equal(36, plain.Length - 2);
+                Assert.Equal(RaldezaSender.RECEIVED_SERIAL_TAG_OID + "00020000", TagArea(plain));
+            }
+        }
+
+        [Fact]
+        public void UnreadableOrMissingUpdateFile_GetsThePlainReply()
+        {
+            const string hub = "0000000000A3";
+            using (TcpClient client = Device.Connect(fixture.Port("RaldezaServer")))
+            {
+                Send(client, Device.Frame(hub, 1, TrapRequest, ConcentratorType, 1, ""));
+                // The newest file held open by another: the block request cannot read it.
+                using (new FileStream(Path.Combine(folder, "CON_V1.1"), FileMode.Open, FileAccess.Read, FileShare.None))
+                {
+                    byte[] piece = Send(client, Device.Frame(hub, 1, GetRequest, ConcentratorType, 2, Offset(4) + Size(8)));
+                    Assert.Equal(RaldezaSender.RECEIVED_SERIAL_TAG_OID + "00020000", TagArea(piece));
+                }
+
+                Array.ForEach(Directory.GetFiles(folder), File.Delete);
+                byte[] plain = Send(client, Device.Frame(hub, 1, TrapRequest, ConcentratorType, 3, Version("CON_V1.0")));
                 Assert.Equal(RaldezaSender.RECEIVED_SERIAL_TAG_OID + "00020000", TagArea(plain));
             }
         }
