@@ -47,37 +47,40 @@ namespace SensorHub.Dig
             }
             if (session.HubAddr == null)
             {
-                if (DigServer.digWithSessionIdMap.ContainsKey(devcode))
+                lock (DigServer.SyncObj)
                 {
-                    String tmpSessionId = DigServer.digWithSessionIdMap[devcode];
-                    RaldezaSession tempManagerSession = ((RaldezaSession)session.AppServer.GetSessionByID(tmpSessionId));
-                    if (tempManagerSession != null)
+                    if (DigServer.digWithSessionIdMap.ContainsKey(devcode))
                     {
-                        if (tempManagerSession.Connected)
+                        String tmpSessionId = DigServer.digWithSessionIdMap[devcode];
+                        RaldezaSession tempManagerSession = ((RaldezaSession)session.AppServer.GetSessionByID(tmpSessionId));
+                        if (tempManagerSession != null)
                         {
-                            tempManagerSession.HubAddr = null;
-                            tempManagerSession.Close();
+                            if (tempManagerSession.Connected)
+                            {
+                                tempManagerSession.HubAddr = null;
+                                tempManagerSession.Close();
+                            }
                         }
-                    }
-                    DigServer.digWithSessionIdMap[devcode] = session.SessionID;
-                }
-                else
-                {
-                    DigServer.digWithSessionIdMap.Add(devcode, session.SessionID);
-                    DateTime dtNow = DateTime.Now;
-                    DateTime dtFrom = TimeZone.CurrentTimeZone.ToLocalTime(new System.DateTime(1970, 1, 1));
-                    long timestamp = (long)(dtNow - dtFrom).TotalMilliseconds;
-                    String nowTime = dtNow.ToString("yyyy") + dtNow.ToString("MM") + dtNow.ToString("dd") + dtNow.ToString("HH") + dtNow.ToString("mm") + dtNow.ToString("ss");
-                    DataJson dataJson = new DataJson("DigOnline", -1, null, nowTime);
-                    Json json = new Json("Event", "Dig", devcode, dataJson, timestamp);
-                    String jsonmsg = JsonConvert.SerializeObject(json);
-                    if (Common.SendMessage(jsonmsg))
-                    {
-                        session.Logger.Info("往第三方发送数据：" + jsonmsg);
+                        DigServer.digWithSessionIdMap[devcode] = session.SessionID;
                     }
                     else
                     {
-                        session.Logger.Info("未连接上第三方服务器");
+                        DigServer.digWithSessionIdMap.Add(devcode, session.SessionID);
+                        DateTime dtNow = DateTime.Now;
+                        DateTime dtFrom = TimeZone.CurrentTimeZone.ToLocalTime(new System.DateTime(1970, 1, 1));
+                        long timestamp = (long)(dtNow - dtFrom).TotalMilliseconds;
+                        String nowTime = dtNow.ToString("yyyy") + dtNow.ToString("MM") + dtNow.ToString("dd") + dtNow.ToString("HH") + dtNow.ToString("mm") + dtNow.ToString("ss");
+                        DataJson dataJson = new DataJson("DigOnline", -1, null, nowTime);
+                        Json json = new Json("Event", "Dig", devcode, dataJson, timestamp);
+                        String jsonmsg = JsonConvert.SerializeObject(json);
+                        if (Common.SendMessage(jsonmsg))
+                        {
+                            session.Logger.Info("往第三方发送数据：" + jsonmsg);
+                        }
+                        else
+                        {
+                            session.Logger.Info("未连接上第三方服务器");
+                        }
                     }
                 }
                 session.HubAddr = devcode;
@@ -101,16 +104,19 @@ namespace SensorHub.Dig
                             int PacketNumber = Convert.ToInt32(code, 16) - 1;
                             if (tagHandler.Data!=null)
                             {
-                                if (!digDataValueMap.ContainsKey(devcode))
+                                lock (DigServer.SyncObj)
                                 {
-                                    digDataValueMap.Add(devcode, new float[750*50]);
-                                }
-                                float[] packetValues = tagHandler.Data as float[];
-                                float[] devValues = digDataValueMap[devcode];
-                                if (PacketNumber >= 0 && PacketNumber < 10 && packetValues != null
-                                    && packetValues.Length <= devValues.Length - 3750 * PacketNumber)
-                                {
-                                    packetValues.CopyTo(devValues, 3750 * PacketNumber);
+                                    if (!digDataValueMap.ContainsKey(devcode))
+                                    {
+                                        digDataValueMap.Add(devcode, new float[750*50]);
+                                    }
+                                    float[] packetValues = tagHandler.Data as float[];
+                                    float[] devValues = digDataValueMap[devcode];
+                                    if (PacketNumber >= 0 && PacketNumber < 10 && packetValues != null
+                                        && packetValues.Length <= devValues.Length - 3750 * PacketNumber)
+                                    {
+                                        packetValues.CopyTo(devValues, 3750 * PacketNumber);
+                                    }
                                 }
                                 
                             }
@@ -153,6 +159,10 @@ namespace SensorHub.Dig
                 {
                     var sensorExceptionTag = tag as SensorException1Tag;
                     int state = sensorExceptionTag.state;
+                    if (state == 0)
+                    {
+                        continue;
+                    }
                     alarmList.Add(getDigAlarm(2));
                     session.Logger.Info("通道二发送容错信息：oid：" + tag.Oid + ";value:" + state);
                 }
@@ -181,26 +191,29 @@ namespace SensorHub.Dig
             session.Send(Common.CRC(resp4G), 0, resp4G.Length + 2);
             if (code == "0A")
             {
-                if (DigServer.digDataFinishMap.ContainsKey(devcode))
+                lock (DigServer.SyncObj)
                 {
-                    DigServer.digDataFinishMap[devcode] = true;
-                }
-                else
-                {
-                    session.Logger.Info("设备[" + devcode + "]未在当前唤醒组中！");
-                    return;
-                }
-                
-                if (DigServer.digGroupDevcodeMap.ContainsKey(systemTime))
-                {
-                    foreach (string groupDevcode in DigServer.digGroupDevcodeMap[systemTime])
+                    if (DigServer.digDataFinishMap.ContainsKey(devcode))
                     {
-                        if (!(DigServer.digDataFinishMap.ContainsKey(groupDevcode) && DigServer.digDataFinishMap[groupDevcode]))
-                        {
-                            return;
-                        }
+                        DigServer.digDataFinishMap[devcode] = true;
                     }
-                    calculate(session, systemTime);
+                    else
+                    {
+                        session.Logger.Info("设备[" + devcode + "]未在当前唤醒组中！");
+                        return;
+                    }
+                
+                    if (DigServer.digGroupDevcodeMap.ContainsKey(systemTime))
+                    {
+                        foreach (string groupDevcode in DigServer.digGroupDevcodeMap[systemTime])
+                        {
+                            if (!(DigServer.digDataFinishMap.ContainsKey(groupDevcode) && DigServer.digDataFinishMap[groupDevcode]))
+                            {
+                                return;
+                            }
+                        }
+                        calculate(session, systemTime);
+                    }
                 }
             }
             else if ((commandType == "OnlineRequest"))
@@ -232,6 +245,17 @@ namespace SensorHub.Dig
             if (groupCode.Length != 5)
             {
                 session.Logger.Info("错误，不是5个设备编号,不满足计算条件");
+                return;
+            }
+            if (groupCode.Any(deviceId => !digDataValueMap.ContainsKey(deviceId)))
+            {
+                session.Logger.Info("错误，有设备没有上传倾角数据,不满足计算条件");
+                foreach (string deviceId in groupCode)
+                {
+                    DigServer.digDataFinishMap.Remove(deviceId);
+                    digDataValueMap.Remove(deviceId);
+                }
+                DigServer.digGroupDevcodeMap.Remove(timestamp);
                 return;
             }
             session.Logger.Info("将数据存入文件！");

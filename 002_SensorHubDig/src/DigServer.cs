@@ -28,6 +28,7 @@ namespace SensorHub.Dig
         private Timer timer = new Timer(interval);
         public static Dictionary<string, string[]> digGroupDevcodeMap = new Dictionary<string, string[]>();
         public static Dictionary<string, bool> digDataFinishMap = new Dictionary<string, bool>();
+        public static readonly object SyncObj = new object();
         private List<string> messageList = new List<string>();
         public DigServer() : base(new DefaultReceiveFilterFactory<DigReceiveFilter, StringRequestInfo>())
         {
@@ -43,8 +44,11 @@ namespace SensorHub.Dig
             //成功获取客户端传来的桥梁id数据
             if (session.HubAddr != null && session.HubAddr != "")
             {
-                if (digWithSessionIdMap.ContainsKey(session.HubAddr))
-                    digWithSessionIdMap.Remove(session.HubAddr);//移除失联传感器id与sessid对应关系
+                lock (SyncObj)
+                {
+                    if (digWithSessionIdMap.ContainsKey(session.HubAddr))
+                        digWithSessionIdMap.Remove(session.HubAddr);//移除失联传感器id与sessid对应关系
+                }
                                                                 //构建 DigOffline json Res/Event/DigOffline
                 DateTime time = DateTime.Now;
                 DateTime UnixTimeStampStartTime = TimeZone.CurrentTimeZone.ToLocalTime(new System.DateTime(1970, 1, 1));
@@ -114,69 +118,72 @@ namespace SensorHub.Dig
             System.Threading.Thread.Sleep(500);//线程调度等待，延时500毫秒，等待建立redis连接
             //将Dig服务端建立的digWithSessionIdMap[BridgeId,Sessionid]对应关系取出
             //分组1
-            string[] devCodeArr = message.Split(',');
-            foreach (string devCode in devCodeArr)
+            lock (SyncObj)
             {
-                if (!digWithSessionIdMap.ContainsKey(devCode))
+                string[] devCodeArr = message.Split(',');
+                foreach (string devCode in devCodeArr)
                 {
-                    base.Logger.Info("设备[" + devCode + "]连接未建立！");
-                    messageList.Remove(message);
-                    return;
+                    if (!digWithSessionIdMap.ContainsKey(devCode))
+                    {
+                        base.Logger.Info("设备[" + devCode + "]连接未建立！");
+                        messageList.Remove(message);
+                        return;
+                    }
                 }
-            }
-            RaldezaSender raldezaSender = new RaldezaSender(null);
-            byte[] devConfigContent = raldezaSender.buildConfigFrame("000000000000");
-            int frameHeaderFootLen = devConfigContent.Length + 7;//配置帧除数据加命令之外的长度
-            byte[] frame = new byte[frameHeaderFootLen];//
-            devConfigContent.CopyTo(frame, 0);
-            frame[10] = 0x03;//Type
-            frame[15] = 0x01;//配置命令
-            new byte[] { 0xa, 0x92 }.CopyTo(frame, 13);
-            //Len
-            byte[] Devicelength = new byte[2];
-            byte[] bLength = System.BitConverter.GetBytes(frameHeaderFootLen - 4);
-            Devicelength[0] = bLength[1];
-            Devicelength[1] = bLength[0];//发送命令帧长度
-            Devicelength.CopyTo(frame, 2);
-            byte[] collecTime = { StringUtil.YEAR_Delay, StringUtil.MON_Delay, StringUtil.DAY_Delay, StringUtil.HOR_Delay, StringUtil.MIN_Delay, StringUtil.SEC_Delay };
+                RaldezaSender raldezaSender = new RaldezaSender(null);
+                byte[] devConfigContent = raldezaSender.buildConfigFrame("000000000000");
+                int frameHeaderFootLen = devConfigContent.Length + 7;//配置帧除数据加命令之外的长度
+                byte[] frame = new byte[frameHeaderFootLen];//
+                devConfigContent.CopyTo(frame, 0);
+                frame[10] = 0x03;//Type
+                frame[15] = 0x01;//配置命令
+                new byte[] { 0xa, 0x92 }.CopyTo(frame, 13);
+                //Len
+                byte[] Devicelength = new byte[2];
+                byte[] bLength = System.BitConverter.GetBytes(frameHeaderFootLen - 4);
+                Devicelength[0] = bLength[1];
+                Devicelength[1] = bLength[0];//发送命令帧长度
+                Devicelength.CopyTo(frame, 2);
+                byte[] collecTime = { StringUtil.YEAR_Delay, StringUtil.MON_Delay, StringUtil.DAY_Delay, StringUtil.HOR_Delay, StringUtil.MIN_Delay, StringUtil.SEC_Delay };
 
 
-            collecTime.CopyTo(frame, 22);//到秒
-            byte[] deviceCommand = new byte[] { 48, 0, 0, 1, 0, 1, 0 };//基本默认值
+                collecTime.CopyTo(frame, 22);//到秒
+                byte[] deviceCommand = new byte[] { 48, 0, 0, 1, 0, 1, 0 };//基本默认值
 
-            deviceCommand.CopyTo(frame, devConfigContent.Length);
-            //循环传多个桥梁 id设备编号,同时初始化digDataFinishMap[bridgeId,false]---3G最好分开发，这样通信故障也会好些
-            foreach (string devCode in devCodeArr)
-            {
-                if (!digDataFinishMap.ContainsKey(devCode))
-                    digDataFinishMap.Add(devCode, false);//先添加数据接收状态设置为false，确保线程是同步的
+                deviceCommand.CopyTo(frame, devConfigContent.Length);
+                //循环传多个桥梁 id设备编号,同时初始化digDataFinishMap[bridgeId,false]---3G最好分开发，这样通信故障也会好些
+                foreach (string devCode in devCodeArr)
+                {
+                    if (!digDataFinishMap.ContainsKey(devCode))
+                        digDataFinishMap.Add(devCode, false);//先添加数据接收状态设置为false，确保线程是同步的
+                    else
+                        digDataFinishMap[devCode] = false;
+                    byte[] devnBytes = CodeUtils.String2ByteArray(devCode);
+                    devnBytes.CopyTo(frame, 4);
+                    Array.Copy(devnBytes, 4, frame, 11, 2);
+                    string FCS = StringUtil.To16HexString(string.Format("{0:X}", (int)CodeUtils.CRC16_AD(frame)));
+                    byte[] frameChecksumCode = { CodeUtils.String2Byte(FCS.Substring(0, 2)), CodeUtils.String2Byte(FCS.Substring(2, 2)) };//校验码
+                    byte[] frameConfig = new byte[frame.Length + 2];
+                    frame.CopyTo(frameConfig, 0);
+                    frameChecksumCode.CopyTo(frameConfig, frame.Length);
+                    // 发送所配置命令
+                    RaldezaSession session = GetSessionByID(digWithSessionIdMap[devCode]);
+                    if (session == null)
+                    {
+                        base.Logger.Info("设备[" + devCode + "]连接未建立！");
+                        messageList.Remove(message);
+                        return;
+                    }
+                    session.Logger.Info("主动下发配置信息：" + BitConverter.ToString(frameConfig).Replace("-", ""));
+                    session.Send(frameConfig, 0, frameConfig.Length);
+                }
+                string GroupDevCode = BitConverter.ToString(collecTime, 0, collecTime.Length).Replace("-", "");
+                if (digGroupDevcodeMap.ContainsKey(GroupDevCode))
+                    digGroupDevcodeMap[GroupDevCode] = devCodeArr;
                 else
-                    digDataFinishMap[devCode] = false;
-                byte[] devnBytes = CodeUtils.String2ByteArray(devCode);
-                devnBytes.CopyTo(frame, 4);
-                Array.Copy(devnBytes, 4, frame, 11, 2);
-                string FCS = StringUtil.To16HexString(string.Format("{0:X}", (int)CodeUtils.CRC16_AD(frame)));
-                byte[] frameChecksumCode = { CodeUtils.String2Byte(FCS.Substring(0, 2)), CodeUtils.String2Byte(FCS.Substring(2, 2)) };//校验码
-                byte[] frameConfig = new byte[frame.Length + 2];
-                frame.CopyTo(frameConfig, 0);
-                frameChecksumCode.CopyTo(frameConfig, frame.Length);
-                // 发送所配置命令
-                RaldezaSession session = GetSessionByID(digWithSessionIdMap[devCode]);
-                if (session == null)
-                {
-                    base.Logger.Info("设备[" + devCode + "]连接未建立！");
-                    messageList.Remove(message);
-                    return;
-                }
-                session.Logger.Info("主动下发配置信息：" + BitConverter.ToString(frameConfig).Replace("-", ""));
-                session.Send(frameConfig, 0, frameConfig.Length);
+                    digGroupDevcodeMap.Add(GroupDevCode, devCodeArr);
+                messageList.Remove(message);
             }
-            string GroupDevCode = BitConverter.ToString(collecTime, 0, collecTime.Length).Replace("-", "");
-            if (digGroupDevcodeMap.ContainsKey(GroupDevCode))
-                digGroupDevcodeMap[GroupDevCode] = devCodeArr;
-            else
-                digGroupDevcodeMap.Add(GroupDevCode, devCodeArr);
-            messageList.Remove(message);
         }
     }
 }

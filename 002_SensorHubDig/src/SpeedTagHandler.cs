@@ -47,7 +47,7 @@ namespace SensorHub.Dig
                 s_Y = Convert.ToInt16(s_Y - 0xff);
                 s_DIR = Convert.ToInt16(s_DIR - 0xff);
             }
-            float m_RE = (s_X * 66536 + s_Y * 256 + s_DIR) * 5 / 83.88607f / 100000f;
+            float m_RE = (s_X * 65536 + s_Y * 256 + s_DIR) * 5 / 83.88607f / 100000f;
             return m_RE;
         }
     }

@@ -1,5 +1,6 @@
 using System.Net.Sockets;
 using Newtonsoft.Json.Linq;
+using SensorHub.Dig;
 using SensorHub.Servers;
 using SensorHub.Servers.Commands.RALDEZACommands;
 using SensorHub.Utility;
@@ -27,7 +28,7 @@ namespace SensorHub.Tests
 
         private static string[] Codes(int first)
         {
-            return Enumerable.Range(first, 5).Select(i => "1200000000B" + i.ToString("X")).ToArray();
+            return Enumerable.Range(first, 5).Select(i => "1200000000" + (0xB0 + i).ToString("X2")).ToArray();
         }
 
         private static byte[] Send(TcpClient client, string devCode, int opType, int serial, string tags)
@@ -36,6 +37,20 @@ namespace SensorHub.Tests
             byte[] frame = Device.ReadFrame(client);
             Assert.Equal(Common.CRC(frame.SkipLast(2).ToArray()), frame);
             return frame;
+        }
+
+        /// <summary>
+        /// Connects the devices, sends each one's heartbeat and wakes them as one group.
+        /// </summary>
+        private List<TcpClient> WakeGroup(string[] codes)
+        {
+            List<TcpClient> clients = codes.Select(code => Device.Connect(port)).ToList();
+            for (int i = 0; i < 5; i++)
+            {
+                Send(clients[i], codes[i], 0x05, 0x01, Device.Tag(UploadTag.UPLOAD_TAG_OID, Heartbeat));
+            }
+            Redis.GetSubscriber().Publish(RedisChannel.Literal("DigGroup"), string.Join(",", codes));
+            return clients;
         }
 
         private static DateTime Time(byte[] frame, int at)
@@ -86,12 +101,7 @@ namespace SensorHub.Tests
         {
             string[] codes = Codes(6);
             long kafka = Device.End(Device.KafkaOut);
-            List<TcpClient> clients = codes.Select(code => Device.Connect(port)).ToList();
-            for (int i = 0; i < 5; i++)
-            {
-                Send(clients[i], codes[i], 0x05, 0x01, Device.Tag(UploadTag.UPLOAD_TAG_OID, Heartbeat));
-            }
-            Redis.GetSubscriber().Publish(RedisChannel.Literal("DigGroup"), string.Join(",", codes));
+            List<TcpClient> clients = WakeGroup(codes);
 
             HashSet<string> collectTimes = new HashSet<string>();
             for (int round = 0; round < 5; round++)
@@ -131,6 +141,38 @@ namespace SensorHub.Tests
         }
 
         [Fact]
+        public void GroupWhoseLastPacketsBringNoSpeedData_IsCleared()
+        {
+            string[] codes = Codes(0x10);
+            long log = Device.End(Device.Log("DigServer"));
+            List<TcpClient> clients = WakeGroup(codes);
+            string collectTime = Device.Hex(clients.Select(Device.ReadFrame).ToList()[4][22..28]);
+            string lastPacket = Device.Tag(SystemTimeTag.SYSTEM_TIME_TAG_OID, collectTime) + Device.Tag(UploadTag.UPLOAD_TAG_OID, Heartbeat);
+            for (int i = 0; i < 5; i++)
+            {
+                Send(clients[i], codes[i], 0x05, 0x0A, lastPacket);
+            }
+
+            // A further last packet from each: at least the one after the packet that completed
+            // the group finds no group.
+            for (int i = 0; i < 5; i++)
+            {
+                Send(clients[i], codes[i], 0x05, 0x0A, lastPacket);
+            }
+            Func<string, bool> noGroup = line => codes.Any(code => line.Contains(code + "]未在当前唤醒组中"));
+            Assert.Contains(Device.Lines(Device.Log("DigServer"), log, noGroup), line => noGroup(line));
+            clients.ForEach(client => client.Close());
+        }
+
+        [Fact]
+        public void SpeedReading_WeighsItsFirstByteBy65536()
+        {
+            SpeedTagHandler handler = new SpeedTagHandler();
+            handler.resolve(Common.getTags(Device.Tag(UploadTag.UPLOAD_TAG_OID, "14" + "001E" + "080000" + "010203"), null)[0], null);
+            Assert.Equal((65536 + 2 * 256 + 3) * 5 / 83.88607f / 100000f, ((float[])handler.Data)[0]);
+        }
+
+        [Fact]
         public void OneDevice_AlarmLastPacketOutsideAGroupAndStoredConfig()
         {
             const string code = "1200000000BB", configured = "1200000000BC";
@@ -145,7 +187,8 @@ namespace SensorHub.Tests
             Assert.Equal(0x08, Device.ReadFrame(online)[13]);
 
             using TcpClient client = Device.Connect(port);
-            Send(client, code, 0x05, 0x01, Device.Tag(SensorException0Tag.SENSOR_EXCEPTION0_TAG_OID, "01"));
+            // Channel one's state 1 is an alarm, channel two's state 0 none.
+            Send(client, code, 0x05, 0x01, Device.Tag(SensorException0Tag.SENSOR_EXCEPTION0_TAG_OID, "01") + Device.Tag(SensorException1Tag.SENSOR_EXCEPTION1_TAG_OID, "00"));
             WaitForMessage(kafka, code, "DigEvent");
             Assert.Contains(Device.Lines(Device.KafkaOut, kafka, line => false, 0), line => line.Contains(code) && line.Contains("\"eventType\":[\"DigAlarm\"]"));
             Assert.True(SpinWait.SpinUntil(() => { lock (alarms) return alarms.Contains(code); }, 5000));
