@@ -140,6 +140,10 @@ namespace SensorHub.Liquid
                                     DateTime dt = Convert.ToDateTime(collectDate + " " + handler.CollecTime);
                                     for (int i = 0; i < handler.DataList.Count; i++)
                                     {
+                                        if (handler.DataList[i] == null)
+                                        {
+                                            continue;
+                                        }
                                         DateTime newDt = dt.AddMinutes(i * (handler.Interval));
                                         // Gives yyyyMMddHHmmss, for example 20240105083000.
                                         string strTime = newDt.ToString("yyyy") + newDt.ToString("MM") + newDt.ToString("dd") + newDt.ToString("HH") + newDt.ToString("mm") + newDt.ToString("ss");

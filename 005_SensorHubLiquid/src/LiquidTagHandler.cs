@@ -41,10 +41,14 @@ namespace SensorHub.Liquid
             {
                 float value = strHexToFloat(dataValue.Substring(i * 8, 8));
                 // Readings outside the range [0, 10) are dropped, and NaN also fails this test.
-                // Dropped points close up the list, so later readings take earlier timestamps.
+                // A dropped point keeps its place as null, so later readings keep their timestamps.
                 if (value >= 0 && value < 10)
                 {
                     this.DataList.Add(value);
+                }
+                else
+                {
+                    this.DataList.Add(null);
                 }
                 
             }

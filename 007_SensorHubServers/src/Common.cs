@@ -164,11 +164,20 @@ namespace SensorHub.Servers
         }
 
         /// <summary>
-        /// Reply to a cellular device over the link it came in on, route flag 0x03.
+        /// Reply to a cellular device over the link it came in on, route flag 0x03: the same
+        /// connection for RaldezaServer's frames ("433"), else the telecom platform, whose device
+        /// id such a frame carries in place of the frequency category.
         /// </summary>
         public static void senderGPRSConfig(RaldezaSession session, string devCode, byte[] btPdu, string freqCategory)
         {
-            sender433Config(session, devCode, btPdu, 0x03);
+            if (freqCategory == "433")
+            {
+                sender433Config(session, devCode, btPdu, 0x03);
+            }
+            else
+            {
+                senderNBConfig(session, devCode, btPdu, freqCategory);
+            }
         }
 
         /// <summary>

@@ -45,7 +45,7 @@ namespace SensorHub.Tests
         /// The frame the stand-in received for a telecom device: base64, CRC checked, the part
         /// after the 16-byte header TEA-decrypted.
         /// </summary>
-        private static byte[] Command(long from, string deviceId)
+        internal static byte[] Command(long from, string deviceId)
         {
             string line = Device.Lines(Device.TelecomOut, from, l => l.StartsWith(deviceId + "\t")).Single(l => l.StartsWith(deviceId + "\t"));
             string[] fields = line.Split('\t');
@@ -90,6 +90,21 @@ namespace SensorHub.Tests
                 byte[] reply = Command(telecom, deviceId);
                 Assert.Equal(devCode + "03" + devCode.Substring(8, 4) + "06" + (devType | 0x80).ToString("X2"), Device.Hex(reply.Skip(4).Take(11).ToArray()));
             }
+        }
+
+        [Fact]
+        public void MeasurementWithFewerSamplesThanVoltage_IsLeftOutOfTheLaterRecords()
+        {
+            const string devCode = "7100000000C4";
+            long kafka = Device.End(Device.KafkaOut);
+            string electricity = Device.Tag(UploadTag.UPLOAD_TAG_OID, "0E" + "000F" + "080000" + Device.Float(0.5f));
+
+            Post(Device.TelecomPost(Guid.NewGuid().ToString(), Device.Frame(devCode, 3, 0x05, 0x10, 1, Upload(15, 220.5f, 221.5f) + electricity)));
+
+            string line = Device.Lines(Device.KafkaOut, kafka, l => l.Contains(devCode)).Single(l => l.Contains(devCode));
+            JArray datas = (JArray)JObject.Parse(line.Substring("LampNB\t".Length))["mBody"]["datas"];
+            Assert.Equal(new float?[] { 0.5f, null }, datas.Select(d => (float?)d["electricity"]));
+            Assert.Equal(new[] { 220.5f, 221.5f }, datas.Select(d => (float)d["voltage"]));
         }
 
         [Fact]

@@ -34,11 +34,11 @@ namespace SensorHub.Tests
             using (TcpClient client = Device.Connect(fixture.Port("RaldezaServer")))
             {
                 // Serial 1 without the last-frame bit: readings (12.5 is out of range and dropped,
-                // the next one takes its time), the start-up report, no reply.
+                // the next one keeps its own time), the start-up report, no reply.
                 Send(client, first);
                 List<JObject> messages = Messages(kafka, dev, m => (string)m["mType"] == "Startup");
                 JObject data = messages.Single(m => (string)m["mType"] == "Data");
-                Assert.Equal("[{\"level\":1.5,\"uptime\":\"20240105083000\"},{\"level\":2.5,\"uptime\":\"20240105084500\"}]",
+                Assert.Equal("[{\"level\":1.5,\"uptime\":\"20240105083000\"},{\"level\":2.5,\"uptime\":\"20240105090000\"}]",
                     data["mBody"]["datas"].ToString(Newtonsoft.Json.Formatting.None));
                 Assert.Equal(85, (int)data["mBody"]["cell"]);
                 JObject started = messages.Single(m => (string)m["mType"] == "Startup");
@@ -51,7 +51,7 @@ namespace SensorHub.Tests
 
                 // Serial 3, the last frame: its readings, channel two's state 2, and the reply (the
                 // first frame read, so serial 1 got none) with serials 1 and 3 in the mask.
-                Send(client, Device.Frame(dev, 1, TrapRequest, LiquidType | LastFrame, 3, Date + Levels("090000", 3.5f)
+                Send(client, Device.Frame(dev, 1, TrapRequest, LiquidType | LastFrame, 3, Date + Levels("091E00", 3.5f)
                     + Device.Tag(SensorException1Tag.SENSOR_EXCEPTION1_TAG_OID, "02")));
                 byte[] reply = Device.ReadFrame(client);
                 Assert.Equal(new byte[] { 0x01, 0x06, 0x87 }, new[] { reply[10], reply[13], reply[14] });
@@ -63,7 +63,7 @@ namespace SensorHub.Tests
 
                 messages = Messages(kafka, dev, m => m.ToString().Contains("20240105100000"));
                 Assert.Single(messages, m => m.ToString().Contains("20240105083000"));
-                Assert.Single(messages, m => m.ToString().Contains("20240105090000"));
+                Assert.Single(messages, m => m.ToString().Contains("20240105093000"));
                 Assert.Equal(new[] { "LiquidUltrasonicError" }, messages.Single(m => (string)m["mType"] == "Event")["mBody"]["eventType"].Select(e => (string)e));
             }
         }
@@ -90,6 +90,23 @@ namespace SensorHub.Tests
             Assert.Equal(5.5f, (float)data["mBody"]["datas"][0]["level"]);
             Assert.Contains(Device.Lines(Device.Log("RaldezaServer"), log, l => l.Contains("ERROR TAG解析错误：" + truncated)),
                 l => l.Contains("ERROR TAG解析错误：" + truncated));
+        }
+
+        [Fact]
+        public void FrameThroughTheTelecomPlatform_IsForwardedAndAnsweredThroughThePlatform()
+        {
+            const string dev = "1100000000A3";
+            string deviceId = Guid.NewGuid().ToString();
+            long kafka = Device.End(Device.KafkaOut), telecom = Device.End(Device.TelecomOut);
+            byte[] post = Device.TelecomPost(deviceId, Device.Frame(dev, 3, TrapRequest, LiquidType | LastFrame, 1, Date + Levels("0C0000", 6.5f)));
+
+            using (TcpClient client = Device.Connect(fixture.Port("LampServer")))
+            {
+                client.GetStream().Write(post, 0, post.Length);
+                byte[] reply = LampTests.Command(telecom, deviceId);
+                Assert.Equal(new byte[] { 0x03, 0x06, 0x87 }, new[] { reply[10], reply[13], reply[14] });
+            }
+            Assert.Equal("20240105120000", (string)Messages(kafka, dev, m => (string)m["mType"] == "Data").Single()["mBody"]["datas"][0]["uptime"]);
         }
 
         /// <summary>
