@@ -225,25 +225,24 @@ namespace SensorHub.LampNBServer
                     }
                 }
 
-                // All six measurement lists are indexed by the voltage count, so each must have at
-                // least as many samples as voltage. A shorter list throws
-                // ArgumentOutOfRangeException, which is caught below and only logged, and no reply
-                // is sent.
+                // All six measurement lists are indexed by the voltage count; a list with fewer
+                // samples than voltage leaves that measurement out of the later records.
                 if (tensionVals.Count > 0)
                 {
+                    Func<List<float>, int, float?> sample = (list, i) => i < list.Count ? list[i] : (float?)null;
                     for (int iHour = 0; iHour < tensionVals.Count; iHour++)
                     {
                         // With no states, every sample is recorded with state 0.
                         if (states.Count == 0)//关
                         {
-                            LampData alldatas = new LampData(0, powerVals[iHour], tensionVals[iHour], powerActives[iHour], powerReactives[iHour], activeEnergys[iHour], reactiveEnergys[iHour]);
+                            LampData alldatas = new LampData(0, sample(powerVals, iHour), tensionVals[iHour], sample(powerActives, iHour), sample(powerReactives, iHour), sample(activeEnergys, iHour), sample(reactiveEnergys, iHour));
                             dataJsons.Add(alldatas);
                         }
                         else
                         {
                             // When states are present they must have at least as many entries as
                             // voltage samples, or this throws.
-                            LampData alldatas = new LampData(states[iHour], powerVals[iHour], tensionVals[iHour], powerActives[iHour], powerReactives[iHour], activeEnergys[iHour], reactiveEnergys[iHour]);
+                            LampData alldatas = new LampData(states[iHour], sample(powerVals, iHour), tensionVals[iHour], sample(powerActives, iHour), sample(powerReactives, iHour), sample(activeEnergys, iHour), sample(reactiveEnergys, iHour));
                             dataJsons.Add(alldatas);
                         }
                     }
@@ -367,18 +366,18 @@ namespace SensorHub.LampNBServer
             this.reactiveEnergy = reactiveEnergy;
             // The upload time is the server's local time at creation, in the form yyyyMMddHHmmss,
             // for example 20240105093007, not the time the device collected the sample.
-            this.uptime = DateTime.Now.ToString("yyyy") + DateTime.Now.ToString("MM") + DateTime.Now.ToString("dd") + DateTime.Now.ToString("HH") + DateTime.Now.ToString("mm") + DateTime.Now.ToString("ss");
+            this.uptime = DateTime.Now.ToString("yyyyMMddHHmmss");
         }
         public LampData(int? state, float? electricity)
         {
             this.state = state;
             this.electricity = electricity;
-            this.uptime = DateTime.Now.ToString("yyyy") + DateTime.Now.ToString("MM") + DateTime.Now.ToString("dd") + DateTime.Now.ToString("HH") + DateTime.Now.ToString("mm") + DateTime.Now.ToString("ss");
+            this.uptime = DateTime.Now.ToString("yyyyMMddHHmmss");
         }
         public LampData(int? state)
         {
             this.state = state;
-            this.uptime = DateTime.Now.ToString("yyyy") + DateTime.Now.ToString("MM") + DateTime.Now.ToString("dd") + DateTime.Now.ToString("HH") + DateTime.Now.ToString("mm") + DateTime.Now.ToString("ss");
+            this.uptime = DateTime.Now.ToString("yyyyMMddHHmmss");
         }
     }
 }

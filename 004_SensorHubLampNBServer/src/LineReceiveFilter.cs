@@ -33,12 +33,12 @@ namespace SensorHub.LampNBServer
             string devCode = configObj["devcode"].ToString();
 
             byte[] controlFrame = null;
-            if (configObj.Property("control") != null && configObj.Property("control").ToString() != "")
+            if (configObj.Property("control") != null && configObj["control"].ToString() != "")
             {
                 string control = configObj["control"].ToString();
                 controlFrame = ConfigBuild.buildConfigFrame(devCode, control);
             }
-            else if (configObj.Property("config") != null && configObj.Property("config").ToString() != "")
+            else if (configObj.Property("config") != null && configObj["config"].ToString() != "")
             {
                 string config = configObj["config"].ToString();
                 controlFrame = ConfigBuild.buildConfigFrame(devCode, config);
