@@ -14,6 +14,7 @@ namespace SensorHub.Servers
         /// Every frame must start with these two bytes, followed by a two-byte length field.
         /// </summary>
         private static readonly byte[] BeginMark1 = new byte[] { 0xA3, 0x20 };
+        private static readonly object SyncObj = new object();
         public FixedHeaderMarkReceiveFilterTest() : base(BeginMark1, 2)
         {
 
@@ -39,14 +40,18 @@ namespace SensorHub.Servers
             // The whole frame, mark and length included, becomes uppercase hex with no separators.
             string mes = BitConverter.ToString(readBuffer).Replace("-", "");
 
-            FileStream fs1;
-            fs1 = File.OpenWrite("E:\\ak.txt");
-            Byte[] title = System.Text.Encoding.Default.GetBytes(mes + "\r\n"); //写入报文部分，将收到的报文写入文件
-            // OpenWrite does not truncate, so each frame is appended as a new line.
-            fs1.Position = fs1.Length;
-            fs1.Write(title, 0, title.Length);
-            fs1.Flush();
-            fs1.Close();
+            // Sessions write the shared file one at a time; OpenWrite opens it exclusively.
+            lock (SyncObj)
+            {
+                FileStream fs1;
+                fs1 = File.OpenWrite("E:\\ak.txt");
+                Byte[] title = System.Text.Encoding.Default.GetBytes(mes + "\r\n"); //写入报文部分，将收到的报文写入文件
+                // OpenWrite does not truncate, so each frame is appended as a new line.
+                fs1.Position = fs1.Length;
+                fs1.Write(title, 0, title.Length);
+                fs1.Flush();
+                fs1.Close();
+            }
 
             // Hex text never contains ':' or ','.
             var parser = new BasicRequestInfoParser(":", ",");

@@ -30,8 +30,8 @@ namespace SensorHub.Tests
         [Fact]
         public void RaldezaServerTest_WritesAFrameSplitInsideItsLengthAsOneHexLine()
         {
-            string file = Path.Combine(Directory.GetCurrentDirectory(), "E:\\ak.txt");
-            long end = Device.End(file);
+            string file = Path.Combine(Directory.GetCurrentDirectory(), "E:\\ak.txt"), log = Device.Log("RaldezaServerTest");
+            long end = Device.End(file), logEnd = Device.End(log);
             byte[] frame = CodeUtils.String2ByteArray("A320000C0102030405060708090A0B0C");
 
             using (TcpClient client = Device.Connect(fixture.Port("RaldezaServerTest")))
@@ -39,8 +39,26 @@ namespace SensorHub.Tests
                 client.GetStream().Write(frame, 0, 3);
                 Thread.Sleep(300);
                 client.GetStream().Write(frame, 3, frame.Length - 3);
-                Assert.Contains(Device.Hex(frame), Device.Lines(file, end, line => line == Device.Hex(frame)));
+                // The file is read once the frame is handled: a reader here shares what the
+                // program's writer opens exclusively.
+                Device.Lines(log, logEnd, line => line.Contains("Unknown request: " + Device.Hex(frame)));
+                Assert.Contains(Device.Hex(frame), Device.Lines(file, end, line => true, 0));
             }
+        }
+
+        [Fact]
+        public void RaldezaServerTest_KeepsTheFramesOfSessionsWritingAtOnce()
+        {
+            string file = Path.Combine(Directory.GetCurrentDirectory(), "E:\\ak.txt"), log = Device.Log("RaldezaServerTest");
+            long end = Device.End(file), logEnd = Device.End(log);
+            string[] frames = Enumerable.Range(0, 800).Select(i => "A3200003EE" + i.ToString("X4")).ToArray();
+            List<TcpClient> clients = Enumerable.Range(0, 8).Select(k => Device.Connect(fixture.Port("RaldezaServerTest"))).ToList();
+
+            Parallel.For(0, 8, k => clients[k].GetStream().Write(CodeUtils.String2ByteArray(string.Concat(frames.Skip(k * 100).Take(100)))));
+
+            SpinWait.SpinUntil(() => Device.Lines(log, logEnd, line => true, 0).Count(line => line.Contains("Unknown request: A3200003EE")) == frames.Length, 10000);
+            Assert.Empty(frames.Except(Device.Lines(file, end, line => true, 0)));
+            clients.ForEach(client => client.Close());
         }
     }
 }

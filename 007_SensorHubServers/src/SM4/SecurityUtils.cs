@@ -53,7 +53,7 @@ namespace SensorHub.Servers.SM4
         {
             //将数据排序 查看签名需要的数据 
             //build MD5 拼装数据。。
-            SortedDictionary<String, Object> sortedList = new SortedDictionary<String, Object>(parameters);
+            SortedDictionary<String, Object> sortedList = new SortedDictionary<String, Object>(parameters, StringComparer.Ordinal);
             StringBuilder stringBuilder = new StringBuilder();
             foreach (KeyValuePair<String, Object> pair in sortedList)
             {
@@ -69,7 +69,7 @@ namespace SensorHub.Servers.SM4
             //生成MD5参数
             {
                 MD5 md5 = MD5.Create();
-                byte[] md5Data = md5.ComputeHash(Encoding.ASCII.GetBytes(stringBuilder.ToString()));
+                byte[] md5Data = md5.ComputeHash(Encoding.UTF8.GetBytes(stringBuilder.ToString()));
                 String builderguid = DesTools.byteToHexStr(md5Data).ToUpper();
                 Console.WriteLine("签名：{0}", builderguid);
                 return builderguid;

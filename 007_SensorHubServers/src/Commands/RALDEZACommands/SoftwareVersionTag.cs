@@ -17,8 +17,8 @@ namespace SensorHub.Servers.Commands.RALDEZACommands
             version = HexToStr(dataValue); // 需要解析
             int index = version.LastIndexOf('_');
             // Keeps what follows the character after the last '_'; "APP_V1.2" gives "1.2", and
-            // with no '_' the first character is dropped.
-            version = version.Substring(index + 2);
+            // with no '_' the first character is dropped; nothing left gives "".
+            version = index + 2 < version.Length ? version.Substring(index + 2) : "";
         }
         private string HexToStr(string mHex)
         {
