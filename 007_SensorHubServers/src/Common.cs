@@ -197,28 +197,21 @@ namespace SensorHub.Servers
         {
             string updateInstallPath = GetWindowsServiceInstallPath(ConfigurationManager.AppSettings["ServiceName"]) + "\\Update\\" + topicName;
             string filename = Directory.GetFiles(updateInstallPath).Max();
-            try
+            if (!string.IsNullOrEmpty(version))
             {
-                if (!string.IsNullOrEmpty(version))
+                string updateVersion = filename == null ? "" : filename.Substring(filename.LastIndexOf('_') + 2);
+                if (version.CompareTo(updateVersion) < 0)
                 {
-                    string updateVersion = filename == null ? "" : filename.Substring(filename.LastIndexOf('_') + 2);
-                    if (version.CompareTo(updateVersion) < 0)
-                    {
-                        byte[] content = File.ReadAllBytes(filename);
-                        sendNB(session, deviceId, buildReplyFrame(devCode, btPdu, 0x03, buildTag(SizeTag.SIZE_TAG_OID, bigEndian((uint)content.Length)), buildTag(SizeTag.FILE_CRC_TAG_OID, getCRC(content))));
-                        return;
-                    }
-                }
-                else if (operType == "GetRequest" && size > 0)
-                {
-                    byte[] piece = File.ReadAllBytes(filename).Skip((int)offset).Take((int)size).ToArray();
-                    sendNB(session, deviceId, buildReplyFrame(devCode, btPdu, 0x03, buildTag(OffsetTag.FILE_DATA_TAG_OID, piece)));
+                    byte[] content = File.ReadAllBytes(filename);
+                    sendNB(session, deviceId, buildReplyFrame(devCode, btPdu, 0x03, buildTag(SizeTag.SIZE_TAG_OID, bigEndian((uint)content.Length)), buildTag(SizeTag.FILE_CRC_TAG_OID, getCRC(content))));
                     return;
                 }
             }
-            catch (IOException e)
+            else if (operType == "GetRequest" && size > 0)
             {
-                session.Logger.Error(e.Message + "\n Cannot read from file.");
+                byte[] piece = File.ReadAllBytes(filename).Skip((int)offset).Take((int)size).ToArray();
+                sendNB(session, deviceId, buildReplyFrame(devCode, btPdu, 0x03, buildTag(OffsetTag.FILE_DATA_TAG_OID, piece)));
+                return;
             }
             senderNBConfig(session, devCode, btPdu, deviceId);
         }

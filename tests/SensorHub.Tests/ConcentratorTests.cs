@@ -75,21 +75,12 @@ namespace SensorHub.Tests
         }
 
         [Fact]
-        public void UnreadableOrMissingUpdateFile_GetsThePlainReply()
+        public void Heartbeat_WithAVersion_WhileNoUpdateFileLies_GetsThePlainReply()
         {
-            const string hub = "0000000000A3";
+            Array.ForEach(Directory.GetFiles(folder), File.Delete);
             using (TcpClient client = Device.Connect(fixture.Port("RaldezaServer")))
             {
-                Send(client, Device.Frame(hub, 1, TrapRequest, ConcentratorType, 1, ""));
-                // The newest file held open by another: the block request cannot read it.
-                using (new FileStream(Path.Combine(folder, "CON_V1.1"), FileMode.Open, FileAccess.Read, FileShare.None))
-                {
-                    byte[] piece = Send(client, Device.Frame(hub, 1, GetRequest, ConcentratorType, 2, Offset(4) + Size(8)));
-                    Assert.Equal(RaldezaSender.RECEIVED_SERIAL_TAG_OID + "00020000", TagArea(piece));
-                }
-
-                Array.ForEach(Directory.GetFiles(folder), File.Delete);
-                byte[] plain = Send(client, Device.Frame(hub, 1, TrapRequest, ConcentratorType, 3, Version("CON_V1.0")));
+                byte[] plain = Send(client, Device.Frame("0000000000A3", 1, TrapRequest, ConcentratorType, 1, Version("CON_V1.0")));
                 Assert.Equal(RaldezaSender.RECEIVED_SERIAL_TAG_OID + "00020000", TagArea(plain));
             }
         }

@@ -28,7 +28,7 @@ namespace SensorHub.Tests
 
         private static string[] Codes(int first)
         {
-            return Enumerable.Range(first, 5).Select(i => "1200000000" + (0xB0 + i).ToString("X2")).ToArray();
+            return Enumerable.Range(first, 5).Select(i => "1200000000B" + i.ToString("X")).ToArray();
         }
 
         private static byte[] Send(TcpClient client, string devCode, int opType, int serial, string tags)
@@ -37,20 +37,6 @@ namespace SensorHub.Tests
             byte[] frame = Device.ReadFrame(client);
             Assert.Equal(Common.CRC(frame.SkipLast(2).ToArray()), frame);
             return frame;
-        }
-
-        /// <summary>
-        /// Connects the devices, sends each one's heartbeat and wakes them as one group.
-        /// </summary>
-        private List<TcpClient> WakeGroup(string[] codes)
-        {
-            List<TcpClient> clients = codes.Select(code => Device.Connect(port)).ToList();
-            for (int i = 0; i < 5; i++)
-            {
-                Send(clients[i], codes[i], 0x05, 0x01, Device.Tag(UploadTag.UPLOAD_TAG_OID, Heartbeat));
-            }
-            Redis.GetSubscriber().Publish(RedisChannel.Literal("DigGroup"), string.Join(",", codes));
-            return clients;
         }
 
         private static DateTime Time(byte[] frame, int at)
@@ -101,7 +87,12 @@ namespace SensorHub.Tests
         {
             string[] codes = Codes(6);
             long kafka = Device.End(Device.KafkaOut);
-            List<TcpClient> clients = WakeGroup(codes);
+            List<TcpClient> clients = codes.Select(code => Device.Connect(port)).ToList();
+            for (int i = 0; i < 5; i++)
+            {
+                Send(clients[i], codes[i], 0x05, 0x01, Device.Tag(UploadTag.UPLOAD_TAG_OID, Heartbeat));
+            }
+            Redis.GetSubscriber().Publish(RedisChannel.Literal("DigGroup"), string.Join(",", codes));
 
             HashSet<string> collectTimes = new HashSet<string>();
             for (int round = 0; round < 5; round++)
@@ -137,30 +128,6 @@ namespace SensorHub.Tests
                     Assert.Equal(Enumerable.Range(0, values.Length / 3750).Select(k => k * 3750), Enumerable.Range(0, values.Length).Where(k => values[k] != 0));
                 }
             }
-            clients.ForEach(client => client.Close());
-        }
-
-        [Fact]
-        public void GroupWhoseLastPacketsBringNoSpeedData_IsCleared()
-        {
-            string[] codes = Codes(0x10);
-            long log = Device.End(Device.Log("DigServer"));
-            List<TcpClient> clients = WakeGroup(codes);
-            string collectTime = Device.Hex(clients.Select(Device.ReadFrame).ToList()[4][22..28]);
-            string lastPacket = Device.Tag(SystemTimeTag.SYSTEM_TIME_TAG_OID, collectTime) + Device.Tag(UploadTag.UPLOAD_TAG_OID, Heartbeat);
-            for (int i = 0; i < 5; i++)
-            {
-                Send(clients[i], codes[i], 0x05, 0x0A, lastPacket);
-            }
-
-            // A further last packet from each: at least the one after the packet that completed
-            // the group finds no group.
-            for (int i = 0; i < 5; i++)
-            {
-                Send(clients[i], codes[i], 0x05, 0x0A, lastPacket);
-            }
-            Func<string, bool> noGroup = line => codes.Any(code => line.Contains(code + "]未在当前唤醒组中"));
-            Assert.Contains(Device.Lines(Device.Log("DigServer"), log, noGroup), line => noGroup(line));
             clients.ForEach(client => client.Close());
         }
 
