@@ -1,11 +1,11 @@
 #!/usr/bin/env bash
 # Starts a local MariaDB for the tests, with database and user sensorhub (password sensorhub)
-# and the schema in 007_SensorHubServers/sql. Safe to run again; run as root.
+# and the schema in sql/. Safe to run again; run as root.
 set -euo pipefail
 
 export PATH="$PATH:/usr/sbin:/sbin"
 here="$(cd "$(dirname "${BASH_SOURCE[0]}")" && pwd)"
-schema="$here/../007_SensorHubServers/sql/bus_device.sql"
+schema="$here/../sql/bus_device.sql"
 log=/var/log/mariadb-ci.log
 
 if ! command -v mariadbd >/dev/null 2>&1 && ! command -v mysqld >/dev/null 2>&1; then
