@@ -6,12 +6,15 @@ using System.IO;
 using SensorHub.Servers;
 using Newtonsoft.Json;
 using SensorHub.Servers.JsonFormat;
+using SensorHub.Servers.Commands.RALDEZACommands;
+using SuperSocket.SocketBase.Command;
+using SuperSocket.SocketBase.Protocol;
 
 namespace SensorHub.Concentrator
 {
-    public class Concentrator : SuperSocket.SocketBase.Command.CommandBase<SensorHub.Servers.RaldezaSession, SuperSocket.SocketBase.Protocol.StringRequestInfo>
+    public class Concentrator : CommandBase<RaldezaSession, StringRequestInfo>
     {
-        public override void ExecuteCommand(SensorHub.Servers.RaldezaSession session, SuperSocket.SocketBase.Protocol.StringRequestInfo requestInfo)
+        public override void ExecuteCommand(RaldezaSession session, StringRequestInfo requestInfo)
         {
             string crc = requestInfo.Parameters[0];
             string numOfFrame = requestInfo.Parameters[1];
@@ -29,33 +32,33 @@ namespace SensorHub.Concentrator
             session.Logger.Info("会话:" + session.SessionID);
 
 
-            List<SensorHub.Servers.Commands.RALDEZACommands.Tag> tagList = Common.getTags(tags, session);
+            List<Tag> tagList = Common.getTags(tags, session);
             string version = "";
             UInt32 offset = 0;
             UInt32 size = 0;
-            foreach (SensorHub.Servers.Commands.RALDEZACommands.Tag tag in tagList)
+            foreach (Tag tag in tagList)
             {
-                if (tag is SensorHub.Servers.Commands.RALDEZACommands.UploadTag)
+                if (tag is UploadTag)
                 {
                 }
-                else if (null != tag && tag is SensorHub.Servers.Commands.RALDEZACommands.SoftwareVersionTag)
+                else if (null != tag && tag is SoftwareVersionTag)
                 {
-                    SensorHub.Servers.Commands.RALDEZACommands.SoftwareVersionTag elem = (SensorHub.Servers.Commands.RALDEZACommands.SoftwareVersionTag)tag;
+                    SoftwareVersionTag elem = (SoftwareVersionTag)tag;
                     version = elem.Version;
                 }
-                else if (null != tag && tag is SensorHub.Servers.Commands.RALDEZACommands.OffsetTag)
+                else if (null != tag && tag is OffsetTag)
                 {
-                    SensorHub.Servers.Commands.RALDEZACommands.OffsetTag elem = (SensorHub.Servers.Commands.RALDEZACommands.OffsetTag)tag;
+                    OffsetTag elem = (OffsetTag)tag;
                     offset = elem.Offset;
                 }
-                else if (null != tag && tag is SensorHub.Servers.Commands.RALDEZACommands.SizeTag)
+                else if (null != tag && tag is SizeTag)
                 {
-                    SensorHub.Servers.Commands.RALDEZACommands.SizeTag elem = (SensorHub.Servers.Commands.RALDEZACommands.SizeTag)tag;
+                    SizeTag elem = (SizeTag)tag;
                     size = elem.Size;
                 }
             }
 
-            byte[] response = {(byte)Common.getRespOperType(opeType, true), Convert.ToByte("85", 16) };
+            byte[] response = {Common.getRespOperType(opeType, true), 0x85 };
             if (null == session.HubAddr)//集中器添加
             {
                 session.Logger.Info("集中器新建立连接");
@@ -63,7 +66,7 @@ namespace SensorHub.Concentrator
                 if (Common.concentratorWithSessionIdMap.ContainsKey(hubAddr))//已存在旧连接
                 {
                     string oldSessionId = Common.concentratorWithSessionIdMap[hubAddr];
-                    SensorHub.Servers.RaldezaSession oldEs = session.AppServer.GetSessionByID(oldSessionId);
+                    RaldezaSession oldEs = session.AppServer.GetSessionByID(oldSessionId);
                     session.Logger.Info("存在旧连接" + hubAddr + "," + oldSessionId);
                     if (null != oldEs && oldEs.Connected)
                     {
@@ -84,7 +87,7 @@ namespace SensorHub.Concentrator
                     DateTime dt = TimeZone.CurrentTimeZone.ToLocalTime(new DateTime(1970, 1, 1));
                     long timeStamp = (long)(nowTime - dt).TotalMilliseconds; // 相差毫秒数
                     string timeString = nowTime.ToString("yyyy") + nowTime.ToString("MM") + nowTime.ToString("dd") + nowTime.ToString("HH") + nowTime.ToString("mm") + nowTime.ToString("ss");
-                    string sendMessage = JsonConvert.SerializeObject(new Json("Event", "Concentrator", hubAddr, new SensorHub.Servers.JsonFormat.DataJson("ConcentratorOnline", -1, null, timeString), timeStamp));
+                    string sendMessage = JsonConvert.SerializeObject(new Json("Event", "Concentrator", hubAddr, new DataJson("ConcentratorOnline", -1, null, timeString), timeStamp));
                     if (Common.SendMessage(sendMessage))
                     {
                         session.Logger.Info("往第三方发送数据：" + sendMessage);
@@ -94,7 +97,7 @@ namespace SensorHub.Concentrator
                         session.Logger.Info("未连接上第三方服务器");
                     }
 
-                    SensorHub.Servers.RedisHelper redis = new SensorHub.Servers.RedisHelper(0);
+                    RedisHelper redis = new RedisHelper(0);
                     redis.Publish<string>("Config", hubAddr);
                 }
             }
@@ -102,17 +105,13 @@ namespace SensorHub.Concentrator
             {
                 if (Common.concentratorWithHeartbeatMap.ContainsKey(hubAddr))
                 {
-                    Dictionary<string, int> t1 = Common.concentratorWithHeartbeatMap;
-                    var t2 = t1;
-                    var t3 = hubAddr;
-                    var t4 = t3;
-                    if ((t1[t3] = t2[t4] + 1) >= 10)
+                    if (++Common.concentratorWithHeartbeatMap[hubAddr] >= 10)
                     {
                         DateTime nowTime = DateTime.Now;
                         DateTime dt = TimeZone.CurrentTimeZone.ToLocalTime(new DateTime(1970, 1, 1));
                         long timeStamp = (long)(nowTime - dt).TotalMilliseconds; // 相差毫秒数
                         string timeString = nowTime.ToString("yyyy") + nowTime.ToString("MM") + nowTime.ToString("dd") + nowTime.ToString("HH") + nowTime.ToString("mm") + nowTime.ToString("ss");
-                        string sendMessage = JsonConvert.SerializeObject(new Json("Event", "Concentrator", hubAddr, new SensorHub.Servers.JsonFormat.DataJson("ConcentratorOnline", -1, null, timeString), timeStamp));
+                        string sendMessage = JsonConvert.SerializeObject(new Json("Event", "Concentrator", hubAddr, new DataJson("ConcentratorOnline", -1, null, timeString), timeStamp));
                         if (Common.SendMessage(sendMessage))
                         {
                             session.Logger.Info("往第三方发送数据：" + sendMessage);
