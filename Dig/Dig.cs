@@ -52,7 +52,7 @@ namespace SensorHub.Dig
                     if (DigServer.digWithSessionIdMap.ContainsKey(devcode))
                     {
                         String tmpSessionId = DigServer.digWithSessionIdMap[devcode];
-                        RaldezaSession tempManagerSession = ((RaldezaSession)session.AppServer.GetSessionByID(tmpSessionId));
+                        RaldezaSession tempManagerSession = session.AppServer.GetSessionByID(tmpSessionId);
                         if (tempManagerSession != null)
                         {
                             if (tempManagerSession.Connected)
@@ -96,7 +96,7 @@ namespace SensorHub.Dig
                 if (tag is UploadTag)
                 {
                     var uploadtag = tag as UploadTag;
-                    switch ((tag as UploadTag).BizType)
+                    switch (uploadtag.BizType)
                     {
                         case 20:
                             var tagHandler = new SpeedTagHandler();
@@ -177,7 +177,7 @@ namespace SensorHub.Dig
             byte[] resp4G = raldezaSender.build433RspConfigFrame(devcode);
             byte operType = Common.getRespOperType(commandType, true);
             //没有则忽略
-            if (operType == (byte)255)
+            if (operType == byte.MaxValue)
             { return; }
 
             resp4G[13] = operType;
@@ -262,20 +262,19 @@ namespace SensorHub.Dig
             string unixTime = StringUtil.Hex2DecTime(timestamp);
             foreach (string deviceId in groupCode)
             {
-                string inId = deviceId;
-                writeFile(inId, unixTime);
+                writeFile(deviceId, unixTime);
             }
             session.Logger.Info("开始调用算法！");
             string key = groupCode[0] + "," + groupCode[1] + "," + groupCode[2] + "," + groupCode[3] + "," + groupCode[4];
             try
             {
                 mExcaMonitor.excavationMonitoring excav = new mExcaMonitor.excavationMonitoring();
-                MWNumericArray mwnumericarray1 = digDataValueMap[groupCode[0]];
-                MWNumericArray mwnumericarray2 = digDataValueMap[groupCode[1]];
-                MWNumericArray mwnumericarray3 = digDataValueMap[groupCode[2]];
-                MWNumericArray mwnumericarray4 = digDataValueMap[groupCode[3]];
-                MWNumericArray mwnumericarray5 = digDataValueMap[groupCode[4]];
-                object[] objects = excav.mExcaMonitor(3, mwnumericarray1, mwnumericarray2, mwnumericarray3, mwnumericarray4, mwnumericarray5);
+                MWNumericArray values1 = digDataValueMap[groupCode[0]];
+                MWNumericArray values2 = digDataValueMap[groupCode[1]];
+                MWNumericArray values3 = digDataValueMap[groupCode[2]];
+                MWNumericArray values4 = digDataValueMap[groupCode[3]];
+                MWNumericArray values5 = digDataValueMap[groupCode[4]];
+                object[] objects = excav.mExcaMonitor(3, values1, values2, values3, values4, values5);
                 session.Logger.Info("调用算法计算结果：" + objects[0] + "," + objects[1] + "," + objects[2]);
                 if (!calResult.ContainsKey(key))
                 {
@@ -290,9 +289,8 @@ namespace SensorHub.Dig
 
             foreach (string deviceId in groupCode)
             {
-                string inId = deviceId;
-                digDataValueMap.Remove(inId);
-                DigServer.digDataFinishMap.Remove(inId);
+                digDataValueMap.Remove(deviceId);
+                DigServer.digDataFinishMap.Remove(deviceId);
             }
             DigServer.digGroupDevcodeMap.Remove(timestamp);
             session.Logger.Info("计算结果组数：" + calResult[key].Count);

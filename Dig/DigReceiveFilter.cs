@@ -37,8 +37,8 @@ namespace SensorHub.Dig
             string Question = srcStr.Substring(26, 4); // 问题编号
             string CommandType = srcStr.Substring(30, 2); // 命令类型 0x00
             string data = srcStr.Substring(32, Convert.ToInt32(FrameLength, 16) * 2 - 24); // 命令数据
-            string p1 = "4G";
-            String rawData = "Dig:" + Begin + "," + Version + "," + FrameLength + "," + ModuleID + "," + FunctionID + "," + CommandID + "," + Question + "," + CommandType + "," + data + "," + p1; //拼接字符串 用,分隔开，用来 解析成 StringRequestInfo数据
+            string freqCategory = "4G";
+            String rawData = "Dig:" + Begin + "," + Version + "," + FrameLength + "," + ModuleID + "," + FunctionID + "," + CommandID + "," + Question + "," + CommandType + "," + data + "," + freqCategory; //拼接字符串 用,分隔开，用来 解析成 StringRequestInfo数据
             BasicRequestInfoParser requestInfoParser = new BasicRequestInfoParser(":", ",");//指定分割符 http://docs.supersocket.net/v1-6/en-US/Process-string-based-request-protocol
             return requestInfoParser.ParseRequestInfo(rawData);//返回解析结果
         }

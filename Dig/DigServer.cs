@@ -57,9 +57,9 @@ namespace SensorHub.Dig
                 string DigOfflineJson = JsonConvert.SerializeObject(new Servers.JsonFormat.Json("Event", "Dig", session.HubAddr, new DataJson("DigOffline", -1, null, timestr), timeStamp));
                 //发送消息到第三方平台
                 if (Common.SendMessage(DigOfflineJson))//如果成功 发送Res/Event/DigOffline到第三方平台
-                    (session as IAppSession).Logger.Info("往第三方发送数据：" + DigOfflineJson);
+                    session.Logger.Info("往第三方发送数据：" + DigOfflineJson);
                 else//如果失败
-                    (session as IAppSession).Logger.Info("未连接上第三方服务器");
+                    session.Logger.Info("未连接上第三方服务器");
             }
             base.OnSessionClosed(session, reason);
         }
