@@ -31,7 +31,7 @@ namespace SensorHub.LampNB
             requestJson = requestJson.Substring(requestJson.LastIndexOf('\n') + 1);
 
             JObject jsonObject = (JObject)JsonConvert.DeserializeObject(requestJson);
-            string imei = jsonObject["deviceId"].ToString();
+            string deviceId = jsonObject["deviceId"].ToString();
 
             string text = jsonObject["service"]["data"]["Value"].ToString();
             string result;
@@ -60,12 +60,12 @@ namespace SensorHub.LampNB
             string raw = BitConverter.ToString(byteData, 0, byteData.Length).Replace("-", "");
 
             //depart the package
-            string signny = raw.Substring(0, 2);//1byte
+            string frameHead = raw.Substring(0, 2);//1byte
             string sn = raw.Substring(2, 2);//1byte
             string lengthStr = raw.Substring(4, 4);//2byte
 
-            string agentImei = raw.Substring(8, 12);//6byte
-            string imeiStr = raw.Substring(20, 2);//1byte
+            string devCode = raw.Substring(8, 12);//6byte
+            string routeFlag = raw.Substring(20, 2);//1byte
             string port = raw.Substring(22, 4);//2byte
             string pdu = raw.Substring(26, 4);//2byte
             string security = raw.Substring(30, 2);//1byte
@@ -86,8 +86,8 @@ namespace SensorHub.LampNB
 
             // Gives the command line "type:field,field,..." that the parser below splits on ':'
             // and ','.
-            result = Servers.Common.getDeviceTypeByPdu(pdu) + ":" + signny + "," + sn + "," + lengthStr + "," + agentImei + ","
-                + imeiStr + "," + port + "," + pdu + "," + security + "," + uploadRaw + "," + imei;
+            result = Servers.Common.getDeviceTypeByPdu(pdu) + ":" + frameHead + "," + sn + "," + lengthStr + "," + devCode + ","
+                + routeFlag + "," + port + "," + pdu + "," + security + "," + uploadRaw + "," + deviceId;
 
             return basicRequestInfoParser.ParseRequestInfo(result);
         }

@@ -21,16 +21,16 @@ namespace SensorHub.LampNBServer
             // throws here, before the try block, and nothing is caught or logged for it.
             var datalen = requestInfo.Parameters[2];
             var item = requestInfo.Parameters[3];
-            var Esesion = requestInfo.Parameters[4];
+            var routeFlag = requestInfo.Parameters[4];
             var DevFlag = requestInfo.Parameters[5];
             var PduBuf = requestInfo.Parameters[6];
             var tagData = requestInfo.Parameters[8];
-            var HubAddr = requestInfo.Parameters[9];
+            var deviceId = requestInfo.Parameters[9];
           
             string topicName = "LampNB";
-            // A hub address containing "-" gets an HTTP 200 reply and the connection is closed,
+            // A device id containing "-" gets an HTTP 200 reply and the connection is closed,
             // but processing does not return and carries on with the same request.
-            if (HubAddr.Contains("-"))
+            if (deviceId.Contains("-"))
             {
                 session.Send("HTTP/1.1 200 OK" + "\r\n" + "\r\n" + "\r\n"); //返回http  ok请求 非阻塞主动关闭
                 session.Close(); //主动关闭连接 
@@ -215,13 +215,13 @@ namespace SensorHub.LampNBServer
                     }
                     else if (tag != null && tag is Servers.Commands.RALDEZACommands.OffsetTag)
                     {
-                        var versionTag = (Servers.Commands.RALDEZACommands.OffsetTag)tag;
-                        OFFSET = versionTag.Offset;
+                        var offsetTag = (Servers.Commands.RALDEZACommands.OffsetTag)tag;
+                        OFFSET = offsetTag.Offset;
                     }
                     else if (tag != null && tag is Servers.Commands.RALDEZACommands.SizeTag)
                     {
-                        var versionTag = (Servers.Commands.RALDEZACommands.SizeTag)tag;
-                        SIZE = versionTag.Size;
+                        var sizeTag = (Servers.Commands.RALDEZACommands.SizeTag)tag;
+                        SIZE = sizeTag.Size;
                     }
                 }
 
@@ -272,28 +272,28 @@ namespace SensorHub.LampNBServer
                 // The reply is two bytes: the response operation type, then 0x91 for items whose
                 // code starts with "72", whose messages go under "LamphouseNB", and 0x90 for all
                 // others.
-                byte[] netRequestPause = new byte[2];
-                netRequestPause[0] = Common.getRespOperType(operType, true);
+                byte[] respPdu = new byte[2];
+                respPdu[0] = Common.getRespOperType(operType, true);
                 // Substring throws when the item is shorter than two characters.
                 if (item.Substring(0, 2) == "72")
                 {
-                    netRequestPause[1] = 0x91;
+                    respPdu[1] = 0x91;
                     topicName = "LamphouseNB";
                 }
                 else
                 {
-                    netRequestPause[1] = 0x90;
+                    respPdu[1] = 0x90;
                 }
                 if (VERSION != "" || SIZE != 0 || OFFSET != 0)
                 {
-                    Common.kafkaProduceVersinData(session, topicName, item, VERSION);
-                    Common.remoteUpgrade(session, operType, topicName, item, netRequestPause, VERSION, SIZE, OFFSET, HubAddr);
+                    Common.kafkaProduceVersionData(session, topicName, item, VERSION);
+                    Common.remoteUpgrade(session, operType, topicName, item, respPdu, VERSION, SIZE, OFFSET, deviceId);
                 }       
                 else
                 {
                     // The config reply goes out before the measurement data is published. An
                     // exception in the first call means the second is never made.
-                    Common.senderNBConfig(session, item, netRequestPause, HubAddr);
+                    Common.senderNBConfig(session, item, respPdu, deviceId);
                     Common.kafkaProduce(session, topicName, item, -1, PCI, RSRP, SNR, null, dataJsons, addr, sStates);
                     
                 }

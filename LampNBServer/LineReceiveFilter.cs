@@ -29,7 +29,7 @@ namespace SensorHub.LampNBServer
             JObject configObj = (JObject)JsonConvert.DeserializeObject(configData);
             Session.Logger.Info("接收配置控制信息：" + configObj.ToString());
 
-            string token = configObj["teleDeviceId"].ToString();
+            string deviceId = configObj["teleDeviceId"].ToString();
             string devCode = configObj["devcode"].ToString();
 
             byte[] controlFrame = null;
@@ -97,7 +97,7 @@ namespace SensorHub.LampNBServer
             CommandPara commandPara = new CommandPara();
             commandPara.paraName = "Value";
             commandPara.paraValue = base64Str;
-            int statusCode = sdk.sendCommand(accessToken, token, null, "Config", "Config", commandPara, null);
+            int statusCode = sdk.sendCommand(accessToken, deviceId, null, "Config", "Config", commandPara, null);
             if (statusCode == 201)
             {
                 Session.Logger.Info("电信平台下发配置信息成功！");

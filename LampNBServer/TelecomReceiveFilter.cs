@@ -34,7 +34,7 @@ namespace SensorHub.LampNBServer
 
             JObject json = (JObject)JsonConvert.DeserializeObject(teleData);
 
-            string token = json["deviceId"].ToString();
+            string deviceId = json["deviceId"].ToString();
             string deviceDataHex = json["service"]["data"]["Value"].ToString();
 
             string request;
@@ -51,30 +51,30 @@ namespace SensorHub.LampNBServer
 
             else
             {
-                String skey = BitConverter.ToString(b, 0, b.Length).Replace("-", "");
-                String bizVsn = skey.Substring(0, 2);
-                String bizType = skey.Substring(2, 2);
-                String pduLen = skey.Substring(4, 4);
-                String mesCode = skey.Substring(8, 12);
-                String encryType = skey.Substring(20, 2);
-                String destCode = skey.Substring(22, 4);
-                String srcCode = skey.Substring(26, 4);
-                String reserve = skey.Substring(30, 2);
+                String hex = BitConverter.ToString(b, 0, b.Length).Replace("-", "");
+                String bizVsn = hex.Substring(0, 2);
+                String bizType = hex.Substring(2, 2);
+                String pduLen = hex.Substring(4, 4);
+                String mesCode = hex.Substring(8, 12);
+                String encryType = hex.Substring(20, 2);
+                String destCode = hex.Substring(22, 4);
+                String srcCode = hex.Substring(26, 4);
+                String reserve = hex.Substring(30, 2);
 
 
 
 
                 //按TEA规则解密pdu,然后添加到请求格式中
-                byte[] decryPdu = new byte[skey.Length / 2 - 18];
-                Array.Copy(b, 16, decryPdu, 0, skey.Length / 2 - 18);
+                byte[] decryPdu = new byte[hex.Length / 2 - 18];
+                Array.Copy(b, 16, decryPdu, 0, hex.Length / 2 - 18);
                 TEA.decrypt(ref decryPdu, decryPdu.Length);
-                string decryptedPdu = BitConverter.ToString(decryPdu, 0, decryPdu.Length).Replace("-", "").ToString().Substring(0, (Convert.ToInt32(pduLen, 16) * 2 - 24));
+                string decryptedPdu = BitConverter.ToString(decryPdu, 0, decryPdu.Length).Replace("-", "").Substring(0, (Convert.ToInt32(pduLen, 16) * 2 - 24));
 
                 string sdkDeviceType = Common.getDeviceTypeByPdu(srcCode);
                 request = sdkDeviceType + ":" + bizVsn + ","
                     + bizType + "," + pduLen + "," + mesCode + ","
                     + encryType + "," + destCode + "," + srcCode + ","
-                    + reserve + "," + decryptedPdu + "," + token;
+                    + reserve + "," + decryptedPdu + "," + deviceId;
 
             }
 

@@ -332,7 +332,7 @@ namespace SensorHub.Servers
             produce(session, topicName, buildSetResponse(session, topicName, devCode));
         }
 
-        public static void kafkaProduceVersinData(RaldezaSession session, string topicName, string devCode, string version)
+        public static void kafkaProduceVersionData(RaldezaSession session, string topicName, string devCode, string version)
         {
             long ts;
             string logTime = now(out ts);
