@@ -29,7 +29,7 @@ namespace SensorHub.Liquid
             string pduType = requestInfo.Parameters[4];
             string pduOpe = requestInfo.Parameters[5];
             string pduPdu = requestInfo.Parameters[6];
-            string pduAddrHixStr = requestInfo.Parameters[7];
+            string pduSerial = requestInfo.Parameters[7];
             string pduBody = requestInfo.Parameters[8];
             string freqCategory = requestInfo.Parameters[9];
             string devName = "Liquid";
@@ -49,7 +49,7 @@ namespace SensorHub.Liquid
                 object value = memoryCache.Get(pduDevCode);
                 // Serial n maps to bit n-1, so "03" tests bit 2. Serial 0 or anything above 32
                 // gives a shift count that C# masks to five bits and tests the wrong bit.
-                if (value != null && (((int)value >> Convert.ToInt32(pduAddrHixStr, 16) - 1) & 1) == 1)
+                if (value != null && (((int)value >> Convert.ToInt32(pduSerial, 16) - 1) & 1) == 1)
                 {
                     session.Logger.Info("已缓存数据序列号：" + Convert.ToString((int)value, 2));
                     session.Logger.Info("该数据已缓存！");
@@ -66,7 +66,7 @@ namespace SensorHub.Liquid
                         if (value != null)
                         {
                             session.Logger.Info("已缓存数据序列号：" + Convert.ToString((int)value, 2));
-                            if (((int)value >> Convert.ToInt32(pduAddrHixStr, 16) - 1 & 1) == 1)
+                            if (((int)value >> Convert.ToInt32(pduSerial, 16) - 1 & 1) == 1)
                             {
                                 session.Logger.Info("该数据已缓存！");
                                 return;
@@ -77,22 +77,22 @@ namespace SensorHub.Liquid
                                 // The window restarts whenever a serial is added, so the mask
                                 // lasts one minute after the latest new frame from that device.
                                 policy.AbsoluteExpiration = DateTimeOffset.Now.AddMinutes(1);
-                                int devType = (int)value;
+                                int serialMask = (int)value;
                                 // Adds this serial to the mask. For example, a mask of 0b101 with
                                 // serial "02" becomes 0b111.
-                                devType |= 1 << Convert.ToInt32(pduAddrHixStr, 16) - 1;
-                                memoryCache.Set(pduDevCode, devType, policy);
-                                session.Logger.Info("设置已经接收数据序列号：" + Convert.ToString(devType, 2));
+                                serialMask |= 1 << Convert.ToInt32(pduSerial, 16) - 1;
+                                memoryCache.Set(pduDevCode, serialMask, policy);
+                                session.Logger.Info("设置已经接收数据序列号：" + Convert.ToString(serialMask, 2));
                             }
                         }
                         else
                         {
                             CacheItemPolicy policy = new CacheItemPolicy();
                             policy.AbsoluteExpiration = DateTimeOffset.Now.AddMinutes(1);
-                            int devType = 0;
-                            devType |= 1 << Convert.ToInt32(pduAddrHixStr, 16) - 1;
-                            memoryCache.Set(pduDevCode, devType, policy);
-                            session.Logger.Info("设置已经接收数据序列号：" + Convert.ToString(devType, 2));
+                            int serialMask = 0;
+                            serialMask |= 1 << Convert.ToInt32(pduSerial, 16) - 1;
+                            memoryCache.Set(pduDevCode, serialMask, policy);
+                            session.Logger.Info("设置已经接收数据序列号：" + Convert.ToString(serialMask, 2));
                         }
                     }
                 }
@@ -218,12 +218,12 @@ namespace SensorHub.Liquid
                 byte[] btPdu = new byte[2];
                 // A byte.MaxValue result means this operation type has no reply, so nothing is
                 // sent.
-                btPdu[0] = Common.getRespOperType(pduOperType, freqCategory == "433" ? true : false);
+                btPdu[0] = Common.getRespOperType(pduOperType, freqCategory == "433");
                 if (btPdu[0] == byte.MaxValue) return;
                 btPdu[1] = 0x87;
                 // A reply goes out only on the frame whose PDU byte has bit 0x80 set, marking the
                 // last frame of an upload.
-                if (isfinishe(pduPdu))
+                if (isFinished(pduPdu))
                 {
                     try
                     {
@@ -284,7 +284,7 @@ namespace SensorHub.Liquid
         /// Parses a hex string, for example "83" gives 0x83, which has bit 0x80 set and so returns
         /// true. Invalid hex throws.
         /// </summary>
-        private bool isfinishe(string pduType)
+        private bool isFinished(string pduType)
         {
             short value = short.Parse(pduType, System.Globalization.NumberStyles.HexNumber);
             int newvalue = value & 0x80;

@@ -63,10 +63,9 @@ namespace SensorHub.Liquid
             src1[2] = byte.Parse(src.Substring(4, 2), System.Globalization.NumberStyles.HexNumber);
             src1[3] = byte.Parse(src.Substring(6, 2), System.Globalization.NumberStyles.HexNumber);
 
-            byte[] src2 = src1;
             // The bytes are converted in the order they appear in the hex string, so the result
             // depends on the host's byte order.
-            float value=BitConverter.ToSingle(src2, 0);
+            float value=BitConverter.ToSingle(src1, 0);
             return value;
         }
     }
