@@ -13,9 +13,9 @@ namespace SensorHub.Servers
         /// <summary>
         /// Every frame must start with these two bytes, followed by a two-byte length field.
         /// </summary>
-        private static readonly byte[] BeginMark1 = new byte[] { 0xA3, 0x20 };
+        private static readonly byte[] BeginMark = new byte[] { 0xA3, 0x20 };
         private static readonly object SyncObj = new object();
-        public FixedHeaderMarkReceiveFilterTest() : base(BeginMark1, 2)
+        public FixedHeaderMarkReceiveFilterTest() : base(BeginMark, 2)
         {
 
         }
@@ -29,7 +29,7 @@ namespace SensorHub.Servers
         {
             // Big-endian: {0x01, 0x2C} gives 300. The range is 0 to 65535, and 0 makes the base
             // reset.
-            int length = (int)(headerLength[0] * 256 + headerLength[1]);
+            int length = headerLength[0] * 256 + headerLength[1];
             return length;
         }
         /// <summary>

@@ -70,9 +70,9 @@ namespace SensorHub.Servers.SM4
             {
                 MD5 md5 = MD5.Create();
                 byte[] md5Data = md5.ComputeHash(Encoding.UTF8.GetBytes(stringBuilder.ToString()));
-                String builderguid = DesTools.byteToHexStr(md5Data).ToUpper();
-                Console.WriteLine("签名：{0}", builderguid);
-                return builderguid;
+                String signature = DesTools.byteToHexStr(md5Data).ToUpper();
+                Console.WriteLine("签名：{0}", signature);
+                return signature;
             }
         }
     }
